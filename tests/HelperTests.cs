@@ -14,6 +14,13 @@ public class HelperTests {
         return JsonSerializer.Serialize(new { type = "input", value, promptId });
     }
 
+    private static void Success(Host host, string message) {
+        JsonElement result = host.Next();
+        Assert.True(result.GetProperty("ok").GetBoolean());
+        Assert.Equal(message, result.GetProperty("message").GetString());
+        Assert.Equal(0, host.Exit());
+    }
+
     /// <summary>Reads the result line and the exit code, and checks ok false with this message.</summary>
     private static JsonElement Failure(Host host, string message) {
         JsonElement result = host.Next();
@@ -60,20 +67,14 @@ public class HelperTests {
     [Fact]
     public void SelfTestRunsThroughThePseudoConsole() {
         using Host host = new Host(Host.Stubs, "--self-test");
-        JsonElement result = host.Next();
-        Assert.True(result.GetProperty("ok").GetBoolean());
-        Assert.Equal("Проверка ConPTY выполнена.", result.GetProperty("message").GetString());
-        Assert.Equal(0, host.Exit());
+        Success(host, "Проверка ConPTY выполнена.");
     }
 
     [Fact]
     public void SignInAnswersThePasswordThenTheCode() {
         using Host host = AtCodePrompt(Email);
         host.Send(Input(Code, 2));
-        JsonElement result = host.Next();
-        Assert.True(result.GetProperty("ok").GetBoolean());
-        Assert.Equal("Вход выполнен.", result.GetProperty("message").GetString());
-        Assert.Equal(0, host.Exit());
+        Success(host, "Вход выполнен.");
     }
 
     [Fact]
