@@ -34,17 +34,14 @@ typedef uint16_t WCHAR;
 /* A signal Mono leaves alone; its handler makes the blocked read return EINTR. */
 #define CANCEL_SIGNAL SIGURG
 
-enum { PIPE_END = 1, PROCESS, THREAD, THREAD_ID, JOB };
-
 /* Shared by the process handle and the job it is assigned to; freed with the last of them. */
 struct process { pid_t pid; int references, ended, status, terminated; DWORD code; };
 
 typedef struct handle {
-    int kind;
-    int fd; /* PIPE_END: the pipe end; THREAD: the write end that resumes a suspended child */
-    pid_t thread; /* THREAD_ID */
-    struct process *process; /* PROCESS; JOB: its member */
-    int kill_on_close; /* JOB */
+    int fd; /* a pipe end; a thread: the write end that resumes a suspended child */
+    pid_t thread; /* from OpenThread */
+    struct process *process; /* a process; a job: its member */
+    int kill_on_close; /* a job */
 } handle;
 
 typedef struct { short X, Y; } COORD;
@@ -72,9 +69,9 @@ typedef struct {
 static pthread_mutex_t processes = PTHREAD_MUTEX_INITIALIZER;
 static __thread volatile sig_atomic_t cancelled;
 
-static handle *make(int kind) {
+static handle *make(void) {
     handle *h = calloc(1, sizeof *h);
-    if (h) { h->kind = kind; h->fd = -1; }
+    if (h) h->fd = -1;
     return h;
 }
 
@@ -91,7 +88,7 @@ static int write_all(int fd, const char *bytes, size_t count) {
 
 BOOL CreatePipe(handle **read_end, handle **write_end, void *attributes, DWORD size) {
     int fds[2];
-    handle *r = make(PIPE_END), *w = make(PIPE_END);
+    handle *r = make(), *w = make();
     if (!r || !w || pipe2(fds, O_CLOEXEC) != 0) { free(r); free(w); return 0; }
     r->fd = fds[0];
     w->fd = fds[1];
@@ -136,7 +133,7 @@ static void terminate(struct process *p, DWORD code, int group) {
 }
 
 BOOL CloseHandle(handle *h) {
-    if (h->kind == JOB && h->kill_on_close && h->process) terminate(h->process, 1, 1);
+    if (h->kill_on_close && h->process) terminate(h->process, 1, 1);
     if (h->fd >= 0) close(h->fd);
     pthread_mutex_lock(&processes);
     if (h->process && --h->process->references == 0) free(h->process);
@@ -283,7 +280,7 @@ BOOL CreateProcessW(const WCHAR *application, WCHAR *command, void *process_attr
     char cwd[4096];
     int resume[2] = { -1, -1 }, ok = 0;
     console *c = flags & EXTENDED_STARTUPINFO_PRESENT && startup->attributes ? startup->attributes->console : NULL;
-    handle *process = make(PROCESS), *thread = make(THREAD);
+    handle *process = make(), *thread = make();
     struct process *record = calloc(1, sizeof *record);
     if (!name || !line || !process || !thread || !record || !getcwd(cwd, sizeof cwd)) goto done;
     path = malloc(strlen(cwd) + strlen(name) + 2);
@@ -378,7 +375,7 @@ BOOL TerminateProcess(handle *h, DWORD code) {
 }
 
 handle *CreateJobObjectW(void *attributes, const WCHAR *name) {
-    return make(JOB);
+    return make();
 }
 
 BOOL SetInformationJobObject(handle *job, int kind, job_limits *limits, DWORD length) {
@@ -405,7 +402,7 @@ DWORD GetCurrentThreadId(void) {
 }
 
 handle *OpenThread(DWORD access, BOOL inherit, DWORD id) {
-    handle *h = make(THREAD_ID);
+    handle *h = make();
     if (h) h->thread = (pid_t)id;
     return h;
 }
