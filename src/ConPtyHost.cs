@@ -282,7 +282,7 @@ internal static class ConPtyHost {
         private bool passwordPrompted;
         private int codePromptCount;
         private volatile bool stopped;
-        private volatile bool inputFailed;
+        private volatile bool outputFailed;
         private volatile bool outputFinished;
         private volatile string error;
         private readonly object stateLock = new object();
@@ -495,15 +495,15 @@ internal static class ConPtyHost {
                     // The decoder is stateful with flush false, so a UTF-8 sequence split across
                     // two reads is decoded once it is complete.
                     int count = decoder.GetChars(bytes, 0, (int)read, chars, 0, false);
-                    if (!inputFailed) {
+                    if (!outputFailed) {
                         // If Feed throws, parsing stops for good but the loop keeps draining the
                         // pipe so the child doesn't block; Wait turns the flag into an error.
-                        try { Observer.Feed(chars, count); } catch { inputFailed = true; }
+                        try { Observer.Feed(chars, count); } catch { outputFailed = true; }
                     }
                     Array.Clear(bytes, 0, (int)read);
                     Array.Clear(chars, 0, count);
                 }
-            } catch { inputFailed = true; }
+            } catch { outputFailed = true; }
             finally {
                 Array.Clear(bytes, 0, bytes.Length);
                 Array.Clear(chars, 0, chars.Length);
@@ -529,7 +529,7 @@ internal static class ConPtyHost {
             // be noticed while the child still runs.
             while (Native.WaitForSingleObject(process, 100) == 258) {
                 if (stopped) break;
-                if (inputFailed) { Stop("Не удалось прочитать ответ программы входа."); break; }
+                if (outputFailed) { Stop("Не удалось прочитать ответ программы входа."); break; }
                 if (clock.ElapsedMilliseconds > timeout) { Stop("Время ожидания входа истекло. Повторите вход вручную."); break; }
             }
             // Ends the job again in case Stop ran on another thread before the job handle existed
